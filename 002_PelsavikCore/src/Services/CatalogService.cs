@@ -23,11 +23,11 @@ public class CatalogService
 
     // ---------------------------------------------------------------- Projekte
 
-    public async Task<List<Project>> GetProjectsAsync(bool onlySelectable = false)
+    public async Task<List<Project>> GetProjectsAsync(bool includeArchived = true)
     {
         await using var db = await _dbFactory.CreateDbContextAsync();
         IQueryable<Project> q = db.Projects.AsNoTracking().Include(p => p.Customer).AsQueryable();
-        if (onlySelectable) q = q.Where(p => p.ShowInSelection);
+        if (!includeArchived) q = q.Where(p => p.ShowInSelection);
         return await q.OrderBy(p => p.Name).ToListAsync();
     }
 
@@ -98,11 +98,11 @@ public class CatalogService
 
     // --------------------------------------------------------------- Taetigkeiten
 
-    public async Task<List<Activity>> GetActivitiesAsync(bool onlySelectable = false)
+    public async Task<List<Activity>> GetActivitiesAsync(bool includeArchived = true)
     {
         await using var db = await _dbFactory.CreateDbContextAsync();
         IQueryable<Activity> q = db.Activities.AsNoTracking().Include(a => a.Group).AsQueryable();
-        if (onlySelectable) q = q.Where(a => a.ShowInSelection);
+        if (!includeArchived) q = q.Where(a => a.ShowInSelection);
         return await q.OrderBy(a => a.Name).ToListAsync();
     }
 

@@ -10,6 +10,8 @@ public class CurrentUser
     private readonly IDbContextFactory<PelsavikDb> _factory;
     private Guid? _id;
 
+    public CurrentUser(IDbContextFactory<PelsavikDb> factory) => _factory = factory;
+
     /// <summary>Windows-Login des Benutzers; wird einmalig hinterlegt.</summary>
     public string WindowsName { get; set; } = "";
 

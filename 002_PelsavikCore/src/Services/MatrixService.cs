@@ -2,6 +2,10 @@ using Pelsavik.Core.Model;
 
 namespace Pelsavik.Core.Services;
 
+public enum MatrixRows { Project, Activity, ProjectAndActivity, ActivityGroup, Customer }
+
+public enum MatrixUnit { Day, Week, Month }
+
 public record MatrixColumn(
     DateOnly From, DateOnly To,
     string Label, string SubLabel,

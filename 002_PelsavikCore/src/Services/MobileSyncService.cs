@@ -245,7 +245,7 @@ public class MobileSyncService
                     SyncOpKind.Stop => await ApplyStopAsync(db, fixedOp, rounding),
                     SyncOpKind.Edit => await ApplyEditAsync(db, fixedOp),
                     SyncOpKind.Delete => await ApplyDeleteAsync(db, fixedOp),
-                    _ => new OpResult(op.OpId, OpOutcome.Failed, "Unbekannte Änderung."),
+                    _ => new OpResult(op.OpId, OpOutcome.Rejected, "Unbekannte Änderung."),
                 };
             }
             // A refused op is an answer for the phone, not an error of the push. Its unsaved
@@ -255,7 +255,7 @@ public class MobileSyncService
                 // Without the clear, SaveChanges for the log would also write whatever the refused
                 // op had half changed.
                 db.ChangeTracker.Clear();
-                result = new OpResult(op.OpId, OpOutcome.Failed, ex.Message);
+                result = new OpResult(op.OpId, OpOutcome.Rejected, ex.Message);
             }
 
             db.SyncOpLogs.Add(new SyncOpLog
@@ -365,13 +365,13 @@ public class MobileSyncService
     private async Task<OpResult> ApplyEditAsync(PelsavikDb db, SyncOp op)
     {
         if (op.Original is null || op.Changed is null)
-            return new OpResult(op.OpId, OpOutcome.Failed, "Unvollständige Änderung.");
+            return new OpResult(op.OpId, OpOutcome.Rejected, "Unvollständige Änderung.");
 
         // Unfiltered, so an entry the desktop deleted is found and reported as deleted instead of
         // as missing.
         var entry = await db.TimeEntries.IgnoreQueryFilters().FirstOrDefaultAsync(e => e.Id == op.EntryId && e.UserId == _user.Id);
         if (entry is null || entry.IsDeleted)
-            return new OpResult(op.OpId, OpOutcome.Failed, "Die Buchung wurde am PC gelöscht.");
+            return new OpResult(op.OpId, OpOutcome.Rejected, "Die Buchung wurde am PC gelöscht.");
 
         // op.AtUtc has already been corrected for the phone's clock skew.
         var phoneIsLater = op.AtUtc > DateTime.SpecifyKind(entry.ModifiedUtc, DateTimeKind.Utc);
@@ -416,7 +416,7 @@ public class MobileSyncService
         // A null note and an empty note count as the same original value.
         if (Wins(EntryFields.Note, entry.Note ?? "", op.Original.Note ?? "", "Notiz"))
             entry.Note = string.IsNullOrWhiteSpace(op.Changed.Note) ? null : op.Changed.Note.Trim();
-        if (Wins(EntryFields.IsPause, entry.IsPause, op.Original.IsPause, "Pause"))
+        if (Wins(EntryFields.Pause, entry.IsPause, op.Original.IsPause, "Pause"))
         {
             // The or keeps a refile an activity change already asked for.
             refile |= entry.IsPause != op.Changed.IsPause;
@@ -510,7 +510,7 @@ public class MobileSyncService
         // A write from the desktop that the phone has not pulled yet: deletion loses to it, so
         // neither side loses time the other one just recorded.
         if (entry.ModifiedUtc > op.AtUtc)
-            return new OpResult(op.OpId, OpOutcome.Failed, "Die Buchung wurde nach dem Löschen am PC geändert und bleibt erhalten.");
+            return new OpResult(op.OpId, OpOutcome.Rejected, "Die Buchung wurde nach dem Löschen am PC geändert und bleibt erhalten.");
 
         db.TimeEntries.Remove(entry);
         await db.SaveChangesAsync();

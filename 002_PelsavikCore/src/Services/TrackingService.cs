@@ -1,6 +1,7 @@
 using Microsoft.EntityFrameworkCore;
 using Pelsavik.Core.Data;
 using Pelsavik.Core.Model;
+using Pelsavik.Sync;
 
 namespace Pelsavik.Core.Services;
 
@@ -41,7 +42,7 @@ public class TrackingService
     {
         var minutes = _settings.Load().RoundingMinutes;
 
-        return TimeRounding.Round(Now, minutes);
+        return Timeline.Round(Now, minutes);
     }
 
     /// <summary>Wie <see cref="RoundedNow"/>, asynchron.</summary>
@@ -49,7 +50,7 @@ public class TrackingService
     {
         var settings = await _settings.LoadAsync();
 
-        return TimeRounding.Round(Now, settings.RoundingMinutes);
+        return Timeline.Round(Now, settings.RoundingMinutes);
     }
 
     /// <summary>
@@ -250,7 +251,7 @@ public class TrackingService
             if (Now - seen <= maxGap)
                 continue;
 
-            var end = TimeRounding.Round(seen, _settings.Load().RoundingMinutes);
+            var end = Timeline.Round(seen, _settings.Load().RoundingMinutes);
             // Rounding can land before Start, so End is clamped. A clamped, zero-length entry is
             // removed.
             entry.End = end < entry.Start ? entry.Start : end;
@@ -297,7 +298,7 @@ public class TrackingService
 
         // Grenze der Lücke ist der gerundete Aussetzer, nie vor dem Start des Eintrags.
         var minutes = _settings.Load().RoundingMinutes;
-        var gapStartR = TimeRounding.Round(gapStart, minutes);
+        var gapStartR = Timeline.Round(gapStart, minutes);
         if (gapStartR < current.Start)
             gapStartR = current.Start;
 

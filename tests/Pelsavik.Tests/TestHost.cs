@@ -1,0 +1,45 @@
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.DependencyInjection.Extensions;
+using Microsoft.Extensions.Time.Testing;
+using Pelsavik.Core;
+
+namespace Pelsavik.Tests;
+
+/// <summary>
+/// The Core services as the program joins them, on a new SQLite file, with a test clock.
+/// </summary>
+public sealed class TestHost : IAsyncDisposable
+{
+    public string Folder { get; } = Directory.CreateTempSubdirectory("pelsavik-test").FullName;
+    public string DatabaseFile => Path.Combine(Folder, "pelsavik.db");
+    public FakeTimeProvider Clock { get; }
+    public ServiceProvider Services { get; }
+
+    private TestHost(DateTime localNow)
+    {
+        Clock = new FakeTimeProvider(new DateTimeOffset(localNow, TimeSpan.Zero));
+        Clock.SetLocalTimeZone(TimeZoneInfo.Utc);
+        var services = new ServiceCollection().AddPelsavikCore(DatabaseFile);
+        services.Replace(ServiceDescriptor.Singleton<TimeProvider>(Clock));
+        Services = services.BuildServiceProvider();
+    }
+
+    /// <summary>Starts on a Wednesday morning unless told otherwise.</summary>
+    public static async Task<TestHost> StartAsync(DateTime? localNow = null)
+    {
+        var host = new TestHost(localNow ?? new DateTime(2026, 3, 11, 9, 0, 0));
+        await host.Services.InitializePelsavikAsync();
+        return host;
+    }
+
+    public T Get<T>() where T : notnull => Services.GetRequiredService<T>();
+
+    public void At(DateTime localNow) => Clock.SetUtcNow(new DateTimeOffset(localNow, TimeSpan.Zero));
+
+    public async ValueTask DisposeAsync()
+    {
+        await Services.DisposeAsync();
+        Microsoft.Data.Sqlite.SqliteConnection.ClearAllPools();
+        try { Directory.Delete(Folder, true); } catch (IOException) { }
+    }
+}
