@@ -34,6 +34,20 @@ public sealed class TestHost : IAsyncDisposable
 
     public T Get<T>() where T : notnull => Services.GetRequiredService<T>();
 
+    /// <summary>Books a finished entry on a project and activity found or created by name.</summary>
+    public async Task<Pelsavik.Core.Model.TimeEntry> BookAsync(string project, string activity, DateTime start, DateTime? end,
+        bool isPause = false)
+    {
+        var catalog = Get<Pelsavik.Core.Services.CatalogService>();
+        var p = (await catalog.GetProjectsAsync()).FirstOrDefault(x => x.Name == project);
+        if (p is null) await catalog.SaveProjectAsync(p = new Pelsavik.Core.Model.Project { Name = project });
+        var a = (await catalog.GetActivitiesAsync()).FirstOrDefault(x => x.Name == activity);
+        if (a is null) await catalog.SaveActivityAsync(a = new Pelsavik.Core.Model.Activity { Name = activity });
+        var entry = new Pelsavik.Core.Model.TimeEntry { ProjectId = p.Id, ActivityId = a.Id, Start = start, End = end, IsPause = isPause };
+        await Get<Pelsavik.Core.Services.EntryService>().SaveAsync(entry);
+        return (await Get<Pelsavik.Core.Services.EntryService>().GetRangeAsync(start, start.AddTicks(1))).Single(e => e.Start == start && e.IsPause == isPause);
+    }
+
     public void At(DateTime localNow) => Clock.SetUtcNow(new DateTimeOffset(localNow, TimeSpan.Zero));
 
     public async ValueTask DisposeAsync()

@@ -56,3 +56,89 @@ public class TrackingTests
         Assert.True(row.IsDeleted);
     }
 }
+
+public class StandbyTests
+{
+    private static readonly DateTime Morning = new(2026, 3, 11, 9, 0, 0);
+
+    private static async Task<(TestHost Host, TrackingService Tracking)> RunningSinceNineAsync()
+    {
+        var host = await TestHost.StartAsync(Morning);
+        var tracking = host.Get<TrackingService>();
+        await tracking.StartAsync("Alpha", "Design");
+        return (host, tracking);
+    }
+
+    [Fact]
+    public async Task Heartbeat_moves_last_seen()
+    {
+        var (host, tracking) = await RunningSinceNineAsync();
+        await using var _ = host;
+        host.At(Morning.AddMinutes(17));
+        await tracking.HeartbeatAsync();
+        Assert.Equal(Morning.AddMinutes(17), await tracking.GetLastSeenAsync());
+    }
+
+    [Fact]
+    public async Task Gap_continue_changes_nothing_and_discard_ends_at_the_rounded_gap_start()
+    {
+        var (host, tracking) = await RunningSinceNineAsync();
+        await using var _ = host;
+        host.At(Morning.AddHours(3));
+
+        await tracking.HandleGapAsync(Morning.AddMinutes(62), GapAction.Continue);
+        Assert.Null((await tracking.GetCurrentAsync())!.End);
+
+        await tracking.HandleGapAsync(Morning.AddMinutes(62), GapAction.Discard);
+        Assert.Null(await tracking.GetCurrentAsync());
+        var entry = Assert.Single(await host.Get<EntryService>().GetDayAsync(DateOnly.FromDateTime(Morning)));
+        Assert.Equal(Morning.AddMinutes(60), entry.End);
+    }
+
+    [Fact]
+    public async Task Gap_booked_as_pause_and_work_goes_on()
+    {
+        var (host, tracking) = await RunningSinceNineAsync();
+        await using var _ = host;
+        host.At(Morning.AddHours(3));
+
+        await tracking.HandleGapAsync(Morning.AddMinutes(61), GapAction.BookAsPause);
+
+        var day = await host.Get<EntryService>().GetDayAsync(DateOnly.FromDateTime(Morning));
+        Assert.Equal(3, day.Count);
+        Assert.Equal((Morning, Morning.AddHours(1)), (day[0].Start, day[0].End!.Value));
+        Assert.True(day[1].IsPause);
+        Assert.Equal((Morning.AddHours(1), Morning.AddHours(3)), (day[1].Start, day[1].End!.Value));
+        Assert.Equal(Morning.AddHours(3), day[2].Start);
+        Assert.True(day[2].IsRunning);
+        Assert.False(day[2].IsPause);
+    }
+
+    [Fact]
+    public async Task Recover_caps_an_entry_not_seen_for_longer_than_the_gap()
+    {
+        var (host, tracking) = await RunningSinceNineAsync();
+        await using var _ = host;
+        host.At(Morning.AddMinutes(41));
+        await tracking.HeartbeatAsync();
+
+        host.At(Morning.AddMinutes(44));
+        Assert.Null(await tracking.RecoverAfterGapAsync(TimeSpan.FromMinutes(5)));
+
+        host.At(Morning.AddHours(5));
+        var capped = await tracking.RecoverAfterGapAsync(TimeSpan.FromMinutes(5));
+        Assert.Equal(Morning.AddMinutes(40), capped!.End);
+        Assert.Null(await tracking.GetCurrentAsync());
+    }
+
+    [Fact]
+    public async Task Recover_removes_an_entry_that_would_have_no_length()
+    {
+        var (host, tracking) = await RunningSinceNineAsync();
+        await using var _ = host;
+        host.At(Morning.AddHours(5));
+        var gapped = await tracking.RecoverAfterGapAsync(TimeSpan.FromMinutes(5));
+        Assert.NotNull(gapped);
+        Assert.Empty(await host.Get<EntryService>().GetDayAsync(DateOnly.FromDateTime(Morning)));
+    }
+}
