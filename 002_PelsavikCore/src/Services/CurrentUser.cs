@@ -13,7 +13,7 @@ public class CurrentUser
     public CurrentUser(IDbContextFactory<PelsavikDb> factory) => _factory = factory;
 
     /// <summary>Windows-Login des Benutzers; wird einmalig hinterlegt.</summary>
-    public string WindowsName { get; set; } = "";
+    public string WindowsName { get; set; } = Environment.UserName;
 
     /// <summary>
     /// Resolved on first access and cached. Set WindowsName before then, because that access

@@ -44,7 +44,7 @@ namespace Pelsavik.Web.Components.Pages {
         /// The order here sets the button order. The table header reuses the label of the active
         /// grouping.
         /// </summary>
-        private static readonly (ReportGrouping Value, string Label)[] Groupings = [(ReportGrouping.Project, "Projekt"), (ReportGrouping.Activity, "Tätigkeit"), (ReportGrouping.ProjectActivity, "Projekt + Tätigkeit"), (ReportGrouping.Customer, "Kunde"), (ReportGrouping.Group, "Tätigkeitsgruppe")];
+        private static readonly (ReportGrouping Value, string Label)[] Groupings = [(ReportGrouping.Project, "Projekt"), (ReportGrouping.Activity, "Tätigkeit"), (ReportGrouping.ProjectActivity, "Projekt + Tätigkeit"), (ReportGrouping.Customer, "Kunde"), (ReportGrouping.ActivityGroup, "Tätigkeitsgruppe")];
 
         protected override void BuildRenderTree(RenderTreeBuilder builder) {
             builder.OpenComponent<PageTitle>(0);

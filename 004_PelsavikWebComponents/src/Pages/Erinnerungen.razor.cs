@@ -171,15 +171,15 @@ public class Erinnerungen : ComponentBase {
         builder.AddAttribute(77, "onchange", EventCallback.Factory.CreateBinder<ReminderKind>(this, value => _edit!.Kind = value, _edit.Kind, culture: null));
         builder.SetUpdatesAttributeName("value");
         builder.OpenElement(78, "option");
-        builder.AddAttribute(79, "value", ReminderKind.WorkDay);
+        builder.AddAttribute(79, "value", ReminderKind.DailyWorkTime);
         builder.AddContent(80, "nach Arbeitszeit am Tag");
         builder.CloseElement();
         builder.OpenElement(82, "option");
-        builder.AddAttribute(83, "value", ReminderKind.WorkWeek);
+        builder.AddAttribute(83, "value", ReminderKind.WeeklyWorkTime);
         builder.AddContent(84, "nach Arbeitszeit in der Woche");
         builder.CloseElement();
         builder.OpenElement(86, "option");
-        builder.AddAttribute(87, "value", ReminderKind.WorkMonth);
+        builder.AddAttribute(87, "value", ReminderKind.MonthlyWorkTime);
         builder.AddContent(88, "nach Arbeitszeit im Monat");
         builder.CloseElement();
         builder.OpenElement(90, "option");
@@ -277,8 +277,8 @@ public class Erinnerungen : ComponentBase {
     /// </summary>
     private static string Describe(Reminder r) => r.Kind switch {
         ReminderKind.FixedTime => "um " + Fmt.H(r.Minutes) + " Uhr",
-        ReminderKind.WorkWeek => "nach " + Fmt.H(r.Minutes) + " h in der Woche",
-        ReminderKind.WorkMonth => "nach " + Fmt.H(r.Minutes) + " h im Monat",
+        ReminderKind.WeeklyWorkTime => "nach " + Fmt.H(r.Minutes) + " h in der Woche",
+        ReminderKind.MonthlyWorkTime => "nach " + Fmt.H(r.Minutes) + " h im Monat",
         _ => "nach " + Fmt.H(r.Minutes) + " h am Tag",
     };
 
@@ -287,13 +287,13 @@ public class Erinnerungen : ComponentBase {
     /// and None yields an empty string.
     /// </summary>
     private static string DaysText(WeekDays d) =>
-        d == WeekDays.Weekday ? "Mo–Fr"
+        d == WeekDays.Workdays ? "Mo–Fr"
         : d == WeekDays.EveryDay ? "täglich"
         : string.Join(" ", Days.Where(x => (d & x.Flag) != 0).Select(x => x.Label));
 
     private void New() {
         // 8 * 60 = 480 minutes, matching the "8:00" text set next.
-        _edit = new Reminder { Text = "Feierabend", Kind = ReminderKind.WorkDay, Minutes = 8 * 60 };
+        _edit = new Reminder { Text = "Feierabend", Kind = ReminderKind.DailyWorkTime, Minutes = 8 * 60 };
         _minutesText = "8:00";
         _error = null;
     }

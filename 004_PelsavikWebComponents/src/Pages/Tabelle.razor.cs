@@ -16,8 +16,8 @@ public partial class Tabelle : ComponentBase, IDisposable
   private DateOnly _from;
   private DateOnly _to;
 
-  private MatrixRows _rows = MatrixRows.Projekt;
-  private MatrixUnit _unit = MatrixUnit.Tag;
+  private MatrixRows _rows = MatrixRows.Project;
+  private MatrixUnit _unit = MatrixUnit.Day;
   /// <summary>
   /// Once the user picks a unit, it stays for the life of the page, and later period changes no
   /// longer choose one.
@@ -37,18 +37,18 @@ public partial class Tabelle : ComponentBase, IDisposable
 
   private static readonly (MatrixRows Key, string Label)[] RowKinds =
   [
-    (MatrixRows.Projekt, "Projekte"),
+    (MatrixRows.Project, "Projekte"),
     (MatrixRows.Activity, "Tätigkeiten"),
-    (MatrixRows.ProjectActivity, "Projekt + Tätigkeit"),
-    (MatrixRows.Group, "Gruppen"),
+    (MatrixRows.ProjectAndActivity, "Projekt + Tätigkeit"),
+    (MatrixRows.ActivityGroup, "Gruppen"),
     (MatrixRows.Customer, "Kunden"),
   ];
 
   private static readonly (MatrixUnit Key, string Label)[] Units =
   [
-    (MatrixUnit.Tag, "Tage"),
-    (MatrixUnit.Woche, "Wochen"),
-    (MatrixUnit.Monat, "Monate"),
+    (MatrixUnit.Day, "Tage"),
+    (MatrixUnit.Week, "Wochen"),
+    (MatrixUnit.Month, "Monate"),
   ];
 
   private static readonly (string Key, string Label)[] Formats =
@@ -106,8 +106,8 @@ public partial class Tabelle : ComponentBase, IDisposable
       // Days are counted as the difference of DayNumbers: 1 Jan to 31 Mar gives 89, which is over
       // 62, so weeks; a single month stays at days.
       _unit = _mode == "jahr"
-        ? MatrixUnit.Monat
-        : (_to.DayNumber - _from.DayNumber > 62 ? MatrixUnit.Woche : MatrixUnit.Tag);
+        ? MatrixUnit.Month
+        : (_to.DayNumber - _from.DayNumber > 62 ? MatrixUnit.Week : MatrixUnit.Day);
     }
 
     // _now gives the duration of running entries in the booking list.

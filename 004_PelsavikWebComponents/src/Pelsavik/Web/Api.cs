@@ -69,7 +69,7 @@ public static class Api
         {
             try
             {
-                var e = await t.StartAsync(r.Project, r.Activity, r.Note);
+                var e = await t.StartAsync(r.Project ?? "", r.Activity ?? "", r.Note);
                 return Results.Ok(ToDto(e, await t.RoundedNowAsync()));
             }
             catch (ArgumentException ex) { return Results.BadRequest(ex.Message); }
@@ -114,8 +114,8 @@ public static class Api
         g.MapGet("/matrix", async (DateOnly from, DateOnly to, MatrixRows? rows, MatrixUnit? unit,
             bool? credited, MatrixService m) =>
         {
-            var x = await m.GetAsync(from, to, rows ?? MatrixRows.Projects, unit ?? MatrixUnit.Day,
-                creditedOnly: credited == true);
+            var x = await m.GetAsync(from, to, rows ?? MatrixRows.Project, unit ?? MatrixUnit.Day,
+                credited: credited == true);
             return new
             {
                 columns = x.Columns.Select(c => new { from = c.From, to = c.To, label = c.Label }),
