@@ -1,5 +1,6 @@
 using Pelsavik.Core;
 using Pelsavik.Web.Components;
+using Pelsavik.Web.Mobile;
 
 namespace Pelsavik.Web;
 
@@ -23,6 +24,9 @@ public static class PelsavikWeb
 
         builder.Services.AddPelsavikCore();
         builder.Services.AddRazorComponents().AddInteractiveServerComponents();
+        // The phone-sync server starts and stops with the Verwaltung.
+        builder.Services.AddSingleton<MobileSyncHost>();
+        builder.Services.AddHostedService(sp => sp.GetRequiredService<MobileSyncHost>());
 
         var app = builder.Build();
         app.UseExceptionHandler("/Error", createScopeForErrors: true);
