@@ -6,9 +6,9 @@ namespace Pelsavik.Tray;
 internal sealed class GapForm : Form
 {
     /// <summary>
-    /// Stays CountMeanwhile when the dialog is closed without pressing a button.
+    /// Stays Continue when the dialog is closed without pressing a button.
     /// </summary>
-    public GapAction Choice { get; private set; } = GapAction.CountMeanwhile;
+    public GapAction Choice { get; private set; } = GapAction.Continue;
 
     public GapForm(string activity, DateTime from, DateTime to)
     {
@@ -37,9 +37,9 @@ internal sealed class GapForm : Form
             Bounds = new Rectangle(18, 46, 430, 44)
         });
 
-        var pause = Btn("Als Pause buchen", GapAction.Pause, 18, 140, primary: true);
-        Btn($"Um {from:HH:mm} beenden", GapAction.EndAtStart, 166, 140);
-        Btn("Mitzählen", GapAction.CountMeanwhile, 314, 128);
+        var pause = Btn("Als Pause buchen", GapAction.BookAsPause, 18, 140, primary: true);
+        Btn($"Um {from:HH:mm} beenden", GapAction.Discard, 166, 140);
+        Btn("Mitzählen", GapAction.Continue, 314, 128);
         // Enter books the gap as a pause.
         AcceptButton = pause;
     }
