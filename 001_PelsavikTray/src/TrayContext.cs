@@ -132,9 +132,8 @@ internal sealed class TrayContext : ApplicationContext
         _icon.ShowBalloonTip(10_000, "Noch aktuell?", Describe(current) + "\nKlicken, um zu wechseln.", ToolTipIcon.Info);
     }
 
-    private async Task BuildMenuAsync()
+    private async Task BuildMenuAsync(TimeEntry? current)
     {
-        var current = await _tracking.GetCurrentAsync();
         _menu.Items.Clear();
         foreach (var item in await _tracking.GetRecentAsync())
         {
@@ -199,7 +198,7 @@ internal sealed class TrayContext : ApplicationContext
         // NotifyIcon.Text takes at most 127 characters.
         _icon.Text = text.Length > 127 ? text[..126] + "…" : text;
         // Built ahead, so the right-click menu opens at once with the current state.
-        await BuildMenuAsync();
+        await BuildMenuAsync(current);
     }
 
     private static string Describe(TimeEntry? entry) => entry switch

@@ -16,11 +16,10 @@ public static class PelsavikWeb
         var builder = WebApplication.CreateBuilder(new WebApplicationOptions
         {
             Args = args,
-            // The static web assets are found next to the program, wherever it is started from.
+            // The static web assets are listed next to the program, wherever it is started from.
             ContentRootPath = AppContext.BaseDirectory,
         });
         builder.WebHost.UseUrls($"http://127.0.0.1:{port}");
-        builder.WebHost.UseStaticWebAssets();
 
         builder.Services.AddPelsavikCore();
         builder.Services.AddRazorComponents().AddInteractiveServerComponents();
@@ -31,7 +30,6 @@ public static class PelsavikWeb
         var app = builder.Build();
         app.UseExceptionHandler("/Error", createScopeForErrors: true);
         app.UseStatusCodePagesWithReExecute("/not-found", createScopeForStatusCodePages: true);
-        app.UseStaticFiles();
         app.UseAntiforgery();
         app.MapStaticAssets();
         app.MapRazorComponents<App>().AddInteractiveServerRenderMode();
