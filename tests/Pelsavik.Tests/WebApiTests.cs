@@ -47,6 +47,9 @@ public class WebApiTests
         Assert.Equal(HttpStatusCode.BadRequest, (await http.PostAsJsonAsync("/api/license", new { key = "TMP1-x" })).StatusCode);
 
         Assert.Equal(HttpStatusCode.OK, (await http.GetAsync("/")).StatusCode);
+        // Served with content in Production too: without them no page is styled and no button works.
+        Assert.NotEmpty(await http.GetByteArrayAsync("/_content/Pelsavik.Web/pelsavik.css"));
+        Assert.NotEmpty(await http.GetByteArrayAsync("/_framework/blazor.web.js"));
         Assert.Equal(HttpStatusCode.NotFound, (await http.GetAsync("/gibt-es-nicht")).StatusCode);
     }
 

@@ -20,6 +20,9 @@ public static class PelsavikWeb
             ContentRootPath = AppContext.BaseDirectory,
         });
         builder.WebHost.UseUrls($"http://127.0.0.1:{port}");
+        // Outside Development the build output's assets are served only when asked for; the program
+        // runs from that output (published, the call finds no list and changes nothing).
+        builder.WebHost.UseStaticWebAssets();
 
         builder.Services.AddPelsavikCore();
         builder.Services.AddRazorComponents().AddInteractiveServerComponents();
