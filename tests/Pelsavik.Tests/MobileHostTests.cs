@@ -4,9 +4,11 @@ using System.Net.Http.Json;
 using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Text;
+using Microsoft.AspNetCore.Builder;
 using Microsoft.Extensions.DependencyInjection;
 using Pelsavik.Core.Services;
 using Pelsavik.Sync;
+using Pelsavik.Web;
 using Pelsavik.Web.Mobile;
 
 namespace Pelsavik.Tests;
@@ -94,6 +96,45 @@ public class MobileHostTests
     }
 
     [Fact]
+    public async Task Tray_start_on_a_taken_web_port_moves_on_and_stop_ends_the_phone_server()
+    {
+        var folder = Directory.CreateTempSubdirectory("pelsavik-web").FullName;
+        await using (var first = await WebHost.StartAsync(folder)) await SwitchOnAsync(first, WebHost.FreePort());
+        Environment.SetEnvironmentVariable("PELSAVIK_DATA", folder);
+        using var taken = new TcpListener(IPAddress.Loopback, 0);
+        taken.Start();
+        WebApplication? web = null;
+        // Program.StartWeb, blocking on the tray's UI thread.
+        var tray = new Thread(() =>
+        {
+            SynchronizationContext.SetSynchronizationContext(new BlockedUiContext());
+            foreach (var port in new[] { ((IPEndPoint)taken.LocalEndpoint).Port, WebHost.FreePort() })
+            {
+                var candidate = PelsavikWeb.Build(["--applicationName=Pelsavik.Tests"], port);
+                try
+                {
+                    candidate.StartAsync().GetAwaiter().GetResult();
+                    web = candidate;
+                    return;
+                }
+                catch (IOException)
+                {
+                    candidate.DisposeAsync().AsTask().GetAwaiter().GetResult();
+                }
+            }
+        });
+        tray.Start();
+        Assert.True(tray.Join(TimeSpan.FromSeconds(30)), "Der Start hängt.");
+        var host = web!.Services.GetRequiredService<MobileSyncHost>();
+        Assert.True(host.IsRunning, host.Error);
+        // Program.Main stops the Verwaltung once the message loop has ended.
+        await web.StopAsync();
+        Assert.False(host.IsRunning);
+        await web.DisposeAsync();
+        Environment.SetEnvironmentVariable("PELSAVIK_DATA", null);
+    }
+
+    [Fact]
     public async Task A_taken_port_leaves_it_not_running_with_the_reason()
     {
         await using var web = await WebHost.StartAsync();
@@ -103,4 +144,10 @@ public class MobileHostTests
         Assert.False(host.IsRunning);
         Assert.Contains("belegt", host.Error);
     }
+}
+
+/// <summary>The tray's UI thread while it blocks in Program.StartWeb: what is posted to it never runs.</summary>
+file sealed class BlockedUiContext : SynchronizationContext
+{
+    public override void Post(SendOrPostCallback d, object? state) { }
 }

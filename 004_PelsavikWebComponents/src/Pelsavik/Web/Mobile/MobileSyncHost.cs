@@ -41,11 +41,13 @@ public sealed class MobileSyncHost(MobileSyncService sync, SettingsService setti
 
     public event Action? StateChanged;
 
-    public Task StartAsync(CancellationToken cancellationToken) => ApplySettingsAsync();
+    // The tray starts, stops and disposes the Verwaltung while blocking its UI thread. On the thread
+    // pool no await, ours or the inner host's, waits to resume on that thread.
+    public Task StartAsync(CancellationToken cancellationToken) => Task.Run(ApplySettingsAsync);
 
-    public Task StopAsync(CancellationToken cancellationToken) => StopServerAsync();
+    public Task StopAsync(CancellationToken cancellationToken) => Task.Run(StopServerAsync);
 
-    public async ValueTask DisposeAsync() => await StopServerAsync();
+    public ValueTask DisposeAsync() => new(Task.Run(StopServerAsync));
 
     /// <summary>Startet, stoppt oder verlegt den Server nach den gespeicherten Einstellungen.</summary>
     public async Task ApplySettingsAsync()
