@@ -1,5 +1,6 @@
 using Microsoft.EntityFrameworkCore;
 using Pelsavik.Core.Data;
+using Pelsavik.Core.Model;
 using Pelsavik.Core.Services;
 
 namespace Pelsavik.Tests;
@@ -41,6 +42,18 @@ public class TrackingTests
 
         var recent = await tracking.GetRecentAsync();
         Assert.Equal(["Beta – Design", "Alpha – Design"], recent.Select(r => r.ToString()));
+    }
+
+    [Fact]
+    public async Task Names_match_ignoring_case_when_starting_and_saving()
+    {
+        await using var host = await TestHost.StartAsync();
+        var tracking = host.Get<TrackingService>();
+        var first = await tracking.StartAsync("Alpha", "Design");
+        var second = await tracking.StartAsync("alpha", "DESIGN");
+        Assert.Equal((first.ProjectId, first.ActivityId), (second.ProjectId, second.ActivityId));
+        var refused = await Assert.ThrowsAsync<ArgumentException>(() => host.Get<CatalogService>().SaveProjectAsync(new Project { Name = "ALPHA" }));
+        Assert.Equal("Ein Projekt \"ALPHA\" gibt es bereits.", refused.Message);
     }
 
     [Fact]

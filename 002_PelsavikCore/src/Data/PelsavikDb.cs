@@ -26,6 +26,7 @@ public class PelsavikDb(DbContextOptions<PelsavikDb> options) : DbContext(option
     public DbSet<PairedDevice> PairedDevices => Set<PairedDevice>();
     public DbSet<SyncOpLog> SyncOpLogs => Set<SyncOpLog>();
 
+
     protected override void OnModelCreating(ModelBuilder b)
     {
         b.Entity<TimeEntry>().HasQueryFilter(e => !e.IsDeleted);
@@ -39,6 +40,11 @@ public class PelsavikDb(DbContextOptions<PelsavikDb> options) : DbContext(option
         // the database too.
         b.Entity<Project>().HasOne(p => p.Customer).WithMany().OnDelete(DeleteBehavior.SetNull);
         b.Entity<Activity>().HasOne(a => a.Group).WithMany().OnDelete(DeleteBehavior.SetNull);
+
+        // Names are found ignoring case, as the tray's selection window looks them up: "alpha"
+        // books on "Alpha" and is no second project.
+        b.Entity<Project>().Property(p => p.Name).UseCollation("NOCASE");
+        b.Entity<Activity>().Property(a => a.Name).UseCollation("NOCASE");
 
         b.Entity<DayRecord>().HasIndex(r => new { r.UserId, r.Date }).IsUnique();
         b.Entity<Setting>().HasKey(s => s.Key);

@@ -49,7 +49,8 @@ namespace Pelsavik.Core.Migrations
 
                     b.Property<string>("Name")
                         .IsRequired()
-                        .HasColumnType("TEXT");
+                        .HasColumnType("TEXT")
+                        .UseCollation("NOCASE");
 
                     b.Property<bool>("ShowInSelection")
                         .HasColumnType("INTEGER");
@@ -212,7 +213,8 @@ namespace Pelsavik.Core.Migrations
 
                     b.Property<string>("Name")
                         .IsRequired()
-                        .HasColumnType("TEXT");
+                        .HasColumnType("TEXT")
+                        .UseCollation("NOCASE");
 
                     b.Property<bool>("ShowInSelection")
                         .HasColumnType("INTEGER");
