@@ -102,6 +102,18 @@ public class MobileSyncTests
     }
 
     [Fact]
+    public async Task Phone_deletes_a_booking_it_started_and_stopped_itself_in_the_same_push()
+    {
+        var (host, sync, device) = await PairedAsync();
+        await using var _ = host;
+        var id = Guid.NewGuid();
+        var response = await sync.PushAsync(device, Push(Op(SyncOpKind.Start, Now.AddMinutes(-40), id),
+            Op(SyncOpKind.Stop, Now.AddMinutes(-20), Guid.Empty), Op(SyncOpKind.Delete, Now.AddMinutes(-10), id)));
+        Assert.All(response.Results, r => Assert.Equal(OpOutcome.Applied, r.Outcome));
+        Assert.Null(await host.Get<EntryService>().GetAsync(id));
+    }
+
+    [Fact]
     public async Task Start_overlapping_a_desktop_entry_is_merged()
     {
         var (host, sync, device) = await PairedAsync();

@@ -26,6 +26,11 @@ public class PelsavikDb(DbContextOptions<PelsavikDb> options) : DbContext(option
     public DbSet<PairedDevice> PairedDevices => Set<PairedDevice>();
     public DbSet<SyncOpLog> SyncOpLogs => Set<SyncOpLog>();
 
+    /// <summary>
+    /// Die Zeit, mit der diese Sitzung geänderte Buchungen stempelt; ohne sie die Uhr. Der Abgleich
+    /// setzt die Zeit der Änderung am Handy, denn ModifiedUtc gilt als Zeit der letzten Änderung am PC.
+    /// </summary>
+    public DateTime? ModifiedUtc { get; set; }
 
     protected override void OnModelCreating(ModelBuilder b)
     {
@@ -81,7 +86,7 @@ public class PelsavikDb(DbContextOptions<PelsavikDb> options) : DbContext(option
             if (entry.State == EntityState.Added && entry.Entity is Entity { CreatedUtc: var c } e && c == default)
                 e.CreatedUtc = now;
             if (entry.Entity is TimeEntry t && entry.State is EntityState.Added or EntityState.Modified)
-                t.ModifiedUtc = now;
+                t.ModifiedUtc = ModifiedUtc ?? now;
         }
     }
 }

@@ -235,6 +235,9 @@ public class MobileSyncService
             // Only the times are corrected. The OpId logged below is the one the phone sent, so a
             // resend still finds it.
             var fixedOp = op with { At = op.At + skew, AtUtc = DateTime.SpecifyKind(op.AtUtc, DateTimeKind.Utc) + skew };
+            // The op's writes are the phone's, made at its time: only later writes on the PC
+            // make a delete or an edit from the phone lose.
+            db.ModifiedUtc = fixedOp.AtUtc;
 
             OpResult result;
             try
