@@ -95,13 +95,19 @@ public class BuchungenPageTests
     }
 
     [Fact]
-    public async Task Editing_shows_the_message_for_an_end_before_the_start_and_deletes()
+    public async Task Editing_shows_the_message_for_a_missing_start_or_an_end_before_it_and_deletes()
     {
         await using var host = await PageHost.StartAsync();
         await host.Core.BookAsync("Alpha", "Design", Day.ToDateTime(new TimeOnly(8, 0)), Day.ToDateTime(new TimeOnly(9, 0)));
         var cut = host.Render<Buchungen>("/buchungen?tag=2026-03-10");
         cut.WaitForAssertion(() => cut.Find("tr.clickable").Click());
 
+        cut.FindAll("input[type=datetime-local]")[0].Change("");
+        cut.Button("Speichern").Click();
+        cut.WaitForAssertion(() => Assert.Equal("Bitte den Start angeben.", cut.Find(".modal .alert").TextContent));
+        Assert.Equal(Day.ToDateTime(new TimeOnly(8, 0)), Assert.Single(await host.Get<EntryService>().GetDayAsync(Day)).Start);
+
+        cut.FindAll("input[type=datetime-local]")[0].Change("2026-03-10T08:00:00");
         cut.FindAll("input[type=datetime-local]")[1].Change("2026-03-10T07:00:00");
         cut.Button("Speichern").Click();
         cut.WaitForAssertion(() => Assert.Equal("Das Ende liegt vor dem Start.", cut.Find(".modal .alert").TextContent));

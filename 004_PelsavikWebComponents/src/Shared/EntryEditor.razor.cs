@@ -37,6 +37,12 @@ public partial class EntryEditor : ComponentBase
             _error = "Bitte Projekt und Tätigkeit wählen.";
             return;
         }
+        // A cleared Start field binds as 01.01.0001, which would credit every day since then.
+        if (Entry.Start == default)
+        {
+            _error = "Bitte den Start angeben.";
+            return;
+        }
         try
         {
             await Entries.SaveAsync(Entry);
