@@ -37,7 +37,7 @@ public class EntryTests
     }
 
     [Fact]
-    public async Task New_entry_takes_its_flags_from_the_activity()
+    public async Task New_entry_and_a_pause_that_becomes_work_take_their_flags_from_the_activity()
     {
         await using var host = await TestHost.StartAsync();
         var catalog = host.Get<CatalogService>();
@@ -46,6 +46,13 @@ public class EntryTests
         Assert.True(entry.IsTravel);
         Assert.False(entry.IsProductive);
         Assert.Equal(0.5, entry.Factor);
+
+        var pause = await host.BookAsync("Alpha", "Fahrt", Day.AddHours(10), Day.AddHours(11), isPause: true);
+        Assert.False(pause.IsCounted);
+        pause.IsPause = false;
+        await host.Get<EntryService>().SaveAsync(pause);
+        var work = (await host.Get<EntryService>().GetAsync(pause.Id))!;
+        Assert.Equal((true, true, 0.5), (work.IsCounted, work.IsTravel, work.Factor));
     }
 }
 

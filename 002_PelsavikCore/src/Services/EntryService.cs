@@ -55,6 +55,8 @@ public class EntryService(IDbContextFactory<PelsavikDb> dbFactory, CurrentUser u
 
         // Kopiere editierbare Felder; wird die Aktivität geändert, ziehen Produktiv-Flag etc. nach.
         var activityChanged = isNew || entry.ActivityId != input.ActivityId;
+        // A pause that becomes work takes the activity's flags as well, as a new entry of it does.
+        var pauseEnded = entry.IsPause && !input.IsPause;
         entry.ProjectId = input.ProjectId;
         entry.ActivityId = input.ActivityId;
         entry.Start = input.Start;
@@ -62,9 +64,9 @@ public class EntryService(IDbContextFactory<PelsavikDb> dbFactory, CurrentUser u
         entry.Note = string.IsNullOrWhiteSpace(input.Note) ? null : input.Note.Trim();
         entry.IsPause = input.IsPause;
 
-        // Flags follow the activity only when it changes on a non-pause entry. Otherwise the
-        // caller's flags are kept, and a pause is never productive or counted.
-        if (activityChanged && !input.IsPause)
+        // Flags follow the activity only when it changes on a non-pause entry, or a pause ends.
+        // Otherwise the caller's flags are kept, and a pause is never productive or counted.
+        if ((activityChanged || pauseEnded) && !input.IsPause)
         {
             // Throws if the activity id does not exist.
             var activity = await db.Activities.FirstAsync(x => x.Id == input.ActivityId);
