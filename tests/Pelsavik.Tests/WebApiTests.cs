@@ -46,7 +46,8 @@ public class WebApiTests
         Assert.Equal("Trial", license.GetProperty("state").GetString());
         Assert.Equal(HttpStatusCode.BadRequest, (await http.PostAsJsonAsync("/api/license", new { key = "TMP1-x" })).StatusCode);
 
-        Assert.Equal(HttpStatusCode.OK, (await http.GetAsync("/")).StatusCode);
+        // A failing page shows blazor.web.js's error bar.
+        Assert.Contains("id=\"blazor-error-ui\"", await http.GetStringAsync("/"));
         // Served with content in Production too: without them no page is styled and no button works.
         Assert.NotEmpty(await http.GetByteArrayAsync("/_content/Pelsavik.Web/pelsavik.css"));
         Assert.NotEmpty(await http.GetByteArrayAsync("/_framework/blazor.web.js"));
