@@ -28,7 +28,7 @@ public class PelsavikDb(DbContextOptions<PelsavikDb> options) : DbContext(option
 
     /// <summary>
     /// Die Zeit, mit der diese Sitzung geänderte Buchungen stempelt; ohne sie die Uhr. Der Abgleich
-    /// setzt die Zeit der Änderung am Handy, denn ModifiedUtc gilt als Zeit der letzten Änderung am PC.
+    /// setzt die Zeit der Änderung am Handy: nur was danach am PC geändert wird, geht ihr vor.
     /// </summary>
     public DateTime? ModifiedUtc { get; set; }
 

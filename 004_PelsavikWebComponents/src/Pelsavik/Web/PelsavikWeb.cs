@@ -20,8 +20,8 @@ public static class PelsavikWeb
             ContentRootPath = AppContext.BaseDirectory,
         });
         builder.WebHost.UseUrls($"http://127.0.0.1:{port}");
-        // Outside Development the build output's assets are served only when asked for; the program
-        // runs from that output (published, the call finds no list and changes nothing).
+        // Only Development picks up the build output's static web assets by itself, and the tray and
+        // the example run from that output in Production. Published, there is no list to pick up.
         builder.WebHost.UseStaticWebAssets();
 
         builder.Services.AddPelsavikCore();
