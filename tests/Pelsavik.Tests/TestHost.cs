@@ -53,7 +53,8 @@ public sealed class TestHost : IAsyncDisposable
     public async ValueTask DisposeAsync()
     {
         await Services.DisposeAsync();
-        Microsoft.Data.Sqlite.SqliteConnection.ClearAllPools();
+        // Only this host's pool, as in WebHost.
+        Microsoft.Data.Sqlite.SqliteConnection.ClearPool(new Microsoft.Data.Sqlite.SqliteConnection($"Data Source={DatabaseFile}"));
         try { Directory.Delete(Folder, true); } catch (IOException) { }
     }
 }

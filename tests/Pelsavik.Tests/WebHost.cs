@@ -48,7 +48,9 @@ public sealed class WebHost : IAsyncDisposable
         Http.Dispose();
         await App.StopAsync();
         await App.DisposeAsync();
-        SqliteConnection.ClearAllPools();
+        // Only this host's pool: closing another test's last connection checkpoints its database
+        // and can make a backup running there meet a lock.
+        SqliteConnection.ClearPool(new SqliteConnection($"Data Source={PelsavikPaths.DatabaseFile}"));
         Environment.SetEnvironmentVariable("PELSAVIK_DATA", null);
     }
 }
