@@ -60,8 +60,11 @@ public class SettingsTests
         var me = host.Get<CurrentUser>();
         var factory = host.Get<IDbContextFactory<PelsavikDb>>();
         Assert.Equal(me.Id, new CurrentUser(factory).Id);
-        // A single existing user is taken over by another login.
+        // A single user without a login is taken over once; one bound to another login is not.
+        await using (var db = await factory.CreateDbContextAsync())
+            await db.Users.ExecuteUpdateAsync(s => s.SetProperty(u => u.WindowsName, ""));
         Assert.Equal(me.Id, new CurrentUser(factory) { WindowsName = "anna" }.Id);
+        Assert.NotEqual(me.Id, new CurrentUser(factory) { WindowsName = "bert" }.Id);
 
         var user = await me.GetAsync();
         Assert.Equal("anna", user.WindowsName);

@@ -50,9 +50,9 @@ public class CurrentUser
         {
             // Einzelbenutzer ohne Login-Eintrag: vorhandenen einmalig übernehmen
             var only = db.Users.ToList();
-            // Exactly one existing user is adopted and bound to this login. With none or several,
-            // a new user is created.
-            if (only.Count == 1) user = only[0];
+            // Exactly one existing user without a login is adopted and bound to this login. A user
+            // bound to another login keeps its records; otherwise a new user is created.
+            if (only.Count == 1 && only[0].WindowsName == "") user = only[0];
             else { user = new User { WindowsName = WindowsName, FirstName = Environment.UserName }; db.Users.Add(user); }
             user.WindowsName = WindowsName;
             db.SaveChanges();
