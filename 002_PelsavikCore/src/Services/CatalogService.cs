@@ -183,6 +183,7 @@ public class CatalogService
         var g = await db.ActivityGroups.FirstAsync(x => x.Id == id);
         db.ActivityGroups.Remove(g);
         await db.SaveChangesAsync();
+        _notifier.Notify();
     }
 
     // --------------------------------------------------------------- Kunden
@@ -213,6 +214,7 @@ public class CatalogService
         var c = await db.Customers.FirstAsync(x => x.Id == id);
         db.Customers.Remove(c);
         await db.SaveChangesAsync();
+        _notifier.Notify();
     }
 
     // --------------------------------------------------------------- Hilfsmethoden
