@@ -270,6 +270,13 @@ public class ZeitkontoPageTests
         cut.Button("Zeitraum buchen …").Click();
         BookRange(cut, monday, "0");
         cut.WaitForAssertion(() => Assert.DoesNotContain("Krank", Row(monday).TextContent));
+
+        // A later month carries the balance up to today, not this month's future targets.
+        string Total() => cut.FindAll(".tile .tile-value")[2].TextContent;
+        var total = Total();
+        cut.Find("button[aria-label=Weiter]").Click();
+        cut.WaitForAssertion(() => Assert.Contains(monthStart.AddMonths(2).AddDays(-1).ToString("dd.MM.yyyy"), cut.FindAll(".tile")[2].TextContent));
+        Assert.Equal(total, Total());
     }
 }
 

@@ -510,9 +510,10 @@ public class Zeitkonto : ComponentBase, IDisposable
         var calcFrom = _balanceStart is { } b && b < _from ? b : _from;
         var p = await Balance.GetPeriodAsync(calcFrom, _to);
 
-        // The carry is the balance of the loaded days before _from. It is zero when the balance
-        // start is on or after _from, because then nothing earlier is fetched.
-        _carry = p.Days.Where(d => d.Date < _from).Sum(d => d.BalanceMinutes);
+        // The carry is the balance of the loaded days before _from, up to today, so a later period
+        // carries no future target as deficit. It is zero when the balance start is on or after
+        // _from, because then nothing earlier is fetched.
+        _carry = p.Days.Where(d => d.Date < _from && d.Date <= today).Sum(d => d.BalanceMinutes);
         _period = new PeriodSummary(p.Days.Where(d => d.Date >= _from).ToList());
         // The overall balance stops at today, or at _to if the period ends earlier, so future
         // target minutes never count as a deficit.
