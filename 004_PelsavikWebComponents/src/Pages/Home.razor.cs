@@ -325,11 +325,12 @@ public class Home : ComponentBase, IDisposable
 
 	protected override async Task OnInitializedAsync()
 	{
-		await LoadAsync();
+		// Subscribing and starting the timer before the first load lets a Dispose during that load
+		// release both. The first tick comes after 30 seconds, well after the first load. Each
+		// tick reloads all data and advances _now, so running durations move forward.
 		Notifier.Changed += OnChanged;
-		// The first tick comes after 30 seconds because the first load has already run. Each tick
-		// reloads all data and advances _now, so running durations move forward.
 		_timer = new System.Threading.Timer(_ => OnChanged(), null, TimeSpan.FromSeconds(30), TimeSpan.FromSeconds(30));
+		await LoadAsync();
 	}
 
 	private async Task LoadAsync()
