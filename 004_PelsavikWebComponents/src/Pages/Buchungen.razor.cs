@@ -274,9 +274,12 @@ public class Buchungen : ComponentBase, IDisposable
     {
         // Running entries take their duration from this value, so their shown time moves only when
         // the page reloads.
-        _now = await Tracking.RoundedNowAsync();
-        _entries = await Entries.GetDayAsync(_day);
-        _summary = await Balance.GetDayAsync(_day);
+        var day = _day;
+        var now = await Tracking.RoundedNowAsync();
+        var entries = await Entries.GetDayAsync(day);
+        var summary = await Balance.GetDayAsync(day);
+        // A slower load of a day the page has left meanwhile keeps its results to itself.
+        if (day == _day) (_now, _entries, _summary) = (now, entries, summary);
     }
 
     /// <summary>
