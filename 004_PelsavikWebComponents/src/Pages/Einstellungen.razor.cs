@@ -659,8 +659,9 @@ public class Einstellungen : ComponentBase
 
     private void NewModel()
     {
-        // The new entry starts from the values of the last listed entry. Models must not be empty,
-        // or indexing with ^1 throws.
+        // The new entry starts from the values of the last listed entry, so it waits until the
+        // schedule has loaded. Models must not be empty, or indexing with ^1 throws.
+        if (_schedule is null) return;
         var last = _schedule.Models[^1];
         // The first day of next month. A day in mid-May gives 1 June of the same year. Any day in
         // December gives 1 January of the next year, because AddMonths carries the year.
