@@ -70,8 +70,9 @@ public partial class Tabelle : ComponentBase, IDisposable
   protected override async Task OnInitializedAsync()
   {
     (_from, _to) = PeriodPicker.RangeFor(_mode, Fmt.Today);
-    _format = (await Settings.LoadAsync()).TimeFormat;
+    // Subscribed before the first await, so a Dispose while loading unsubscribes for good.
     Notifier.Changed += OnChanged;
+    _format = (await Settings.LoadAsync()).TimeFormat;
     await LoadAsync();
   }
 
