@@ -372,7 +372,9 @@ internal sealed class SelectionForm : Form
          return;
       }
 
-      // Prevents a second click from starting again while the first call is still pending.
+      // Prevents a second click, Enter or Alt+digit from starting again while the first call is
+      // still pending.
+      if (!_start.Enabled) return;
       _start.Enabled = false;
       try {
          await _tracking.StartAsync(project, activity, _note.Text);
