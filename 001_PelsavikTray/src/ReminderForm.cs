@@ -13,6 +13,8 @@ internal sealed class ReminderForm : Form
     /// Ids of the rows currently in _list; Remove and closing with X keep both in step.
     /// </summary>
     private readonly HashSet<Guid> _shown = [];
+    /// <summary>One title font for every row; a label does not dispose the font it is given.</summary>
+    private static readonly Font TitleFont = new("Segoe UI", 11f, FontStyle.Bold);
 
     public ReminderForm(ReminderService reminders)
     {
@@ -49,7 +51,7 @@ internal sealed class ReminderForm : Form
         var title = new Label
         {
             Text = r.Text,
-            Font = new Font("Segoe UI", 11f, FontStyle.Bold),
+            Font = TitleFont,
             AutoSize = false,
             Bounds = new Rectangle(0, 0, 390, 26)
         };
@@ -118,6 +120,8 @@ internal sealed class ReminderForm : Form
             // waiting for them.
             foreach (var id in _shown.ToList()) _ = _reminders.SnoozeAsync(id);
             _shown.Clear();
+            // The rows are disposed with their labels and buttons, not only taken out of the list.
+            foreach (var row in _list.Controls.Cast<Control>().ToList()) row.Dispose();
             _list.Controls.Clear();
             Hide();
         }
