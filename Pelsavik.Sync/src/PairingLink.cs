@@ -47,7 +47,7 @@ public record PairingLink(
         link = null;
         if (string.IsNullOrWhiteSpace(text)) return false;
         text = text.Trim();
-        if (!text.StartsWith("pelsavik://pair?", StringComparison.OrdinalIgnoreCase))
+        if (!text.StartsWith(Scheme + "?", StringComparison.OrdinalIgnoreCase))
         {
             return false;
         }

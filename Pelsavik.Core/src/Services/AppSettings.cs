@@ -1,3 +1,5 @@
+using Pelsavik.Sync;
+
 namespace Pelsavik.Core.Services;
 
 /// <summary>
@@ -28,7 +30,7 @@ public class AppSettings
 
     /// <summary>Ob die Mobil-Schnittstelle in dieser Sitzung mitläuft.</summary>
     public bool MobileEnabled { get; set; }
-    public int MobilePort { get; set; } = 5281;
+    public int MobilePort { get; set; } = SyncProtocol.DefaultPort;
 
     public string TimeFormat { get; set; } = "uhrzeit";
 

@@ -585,7 +585,7 @@ public class MobileSyncService
             new VacationInfo(vacation.Year, vacation.Entitlement, vacation.CarryOver, vacation.Corrections, vacation.Taken, vacation.Planned),
             overtimeThisYear, overtimeBefore, settings.OvertimePerYear, firstDay);
 
-        return new SyncSnapshot(1, await GetServerIdAsync(), ServerName, now.DateTime, _clock.GetUtcNow().UtcDateTime,
+        return new SyncSnapshot(SyncProtocol.Version, await GetServerIdAsync(), ServerName, now.DateTime, _clock.GetUtcNow().UtcDateTime,
             settings.RoundingMinutes, from, to, projects, activities, recent, entries, days, year);
     }
 }
