@@ -100,8 +100,8 @@ internal sealed class ReminderForm : Form
 
     private void Relayout()
     {
-        const int GAP = 8;
-        var rowH = 84 + GAP;
+        const int Gap = 8;
+        var rowH = 84 + Gap;
         // 92 px per row plus 24 px padding, capped at 500 before the list scrolls: three rows give
         // 24 + 3 * 92 = 300.
         ClientSize = new Size(420, Math.Min(500, _list.Padding.Vertical + _list.Controls.Count * rowH));

@@ -308,8 +308,8 @@ internal sealed class SelectionForm : Form
          using (var fill = new SolidBrush(Color.White)) g.FillRectangle(fill, e.Bounds);
 
       // A project missing from the catalog map is drawn with the colour stored on the recent item.
-      var project = _projectColors.TryGetValue(item.ProjectName, out var known) ? known : TrayIcons.ParseColor(item.ProjectColor, item.ProjectName);
-      TrayIcons.DrawSwatch(g, new Rectangle(e.Bounds.X + 5, e.Bounds.Y + 6, 8, 8), project);
+      var projectColor = _projectColors.TryGetValue(item.ProjectName, out var known) ? known : TrayIcons.ParseColor(item.ProjectColor, item.ProjectName);
+      TrayIcons.DrawSwatch(g, new Rectangle(e.Bounds.X + 5, e.Bounds.Y + 6, 8, 8), projectColor);
 
       var x = e.Bounds.X + 18;
       var y = e.Bounds.Y + 3;

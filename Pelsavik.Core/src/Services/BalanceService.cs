@@ -106,9 +106,9 @@ public class BalanceService
     {
         var first = await GetFirstDayAsync();
         if (first is null || !perYear) return first;
-        var jahr = new DateOnly(forDate.Year, 1, 1);
+        var yearStart = new DateOnly(forDate.Year, 1, 1);
         // The start is never before the first tracked day.
-        return first > jahr ? first : jahr;
+        return first > yearStart ? first : yearStart;
     }
 
     public async Task<VacationSummary> GetVacationAsync(int year, bool perYear, DateOnly today)
@@ -249,11 +249,11 @@ public class BalanceService
             // Entries with no minutes inside this day must not move first or lastEnd.
             if (minutes <= 0) continue;
 
-            var s = e.Start < dayStart ? dayStart : e.Start;
+            var startInDay = e.Start < dayStart ? dayStart : e.Start;
             var stop = e.End ?? until;
-            var x = stop > dayEnd ? dayEnd : stop;
-            if (first == null || s < first) first = s;
-            if (lastEnd == null || x > lastEnd) lastEnd = x;
+            var stopInDay = stop > dayEnd ? dayEnd : stop;
+            if (first == null || startInDay < first) first = startInDay;
+            if (lastEnd == null || stopInDay > lastEnd) lastEnd = stopInDay;
 
             if (e.IsPause) pause += minutes;
             else if (e.IsTravel) travel += minutes;

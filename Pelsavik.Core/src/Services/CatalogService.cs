@@ -26,7 +26,7 @@ public class CatalogService
     public async Task<List<Project>> GetProjectsAsync(bool includeArchived = true)
     {
         await using var db = await _dbFactory.CreateDbContextAsync();
-        IQueryable<Project> q = db.Projects.AsNoTracking().Include(p => p.Customer).AsQueryable();
+        IQueryable<Project> q = db.Projects.AsNoTracking().Include(p => p.Customer);
         if (!includeArchived) q = q.Where(p => p.ShowInSelection);
         return await q.OrderBy(p => p.Name).ToListAsync();
     }
@@ -101,7 +101,7 @@ public class CatalogService
     public async Task<List<Activity>> GetActivitiesAsync(bool includeArchived = true)
     {
         await using var db = await _dbFactory.CreateDbContextAsync();
-        IQueryable<Activity> q = db.Activities.AsNoTracking().Include(a => a.Group).AsQueryable();
+        IQueryable<Activity> q = db.Activities.AsNoTracking().Include(a => a.Group);
         if (!includeArchived) q = q.Where(a => a.ShowInSelection);
         return await q.OrderBy(a => a.Name).ToListAsync();
     }

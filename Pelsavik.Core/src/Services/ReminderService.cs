@@ -95,8 +95,8 @@ public class ReminderService(IDbContextFactory<PelsavikDb> dbFactory, CurrentUse
         // without a running timer.
         if (r.Kind == ReminderKind.FixedTime) return now >= now.Date.AddMinutes(r.Minutes);
         if (!isWorking) return false;        // Arbeitszeit-Reminders leben nur im laufenden Timer
-        var today = now.AddDays(1);
-        return entries.Sum(e => e.CreditedMinutesWithin(periodStart, today, now)) >= r.Minutes;
+        var tomorrow = now.AddDays(1);
+        return entries.Sum(e => e.CreditedMinutesWithin(periodStart, tomorrow, now)) >= r.Minutes;
     }
 
     /// <summary>Erinnerung bestätigt: gilt für diesen Wiederholungsschritt nicht mehr.</summary>
