@@ -40,7 +40,7 @@ public class Bericht : ComponentBase
     private string _mode = "monat";
     private string _kind = "arbeitszeit";
     /// <summary>
-    /// Both dates are inclusive days of the report. Queries and Min extend _to to the following
+    /// Both dates are inclusive days of the report. Queries and Minutes extend _to to the following
     /// midnight.
     /// </summary>
     private DateOnly _from, _to;
@@ -62,7 +62,7 @@ public class Bericht : ComponentBase
     /// die Zeile bleibt kurz. Im Lebenslauf vom ersten bis zum letzten
     /// Eintrag, ohne gesamte Laufzeit (Abrechnungsmonat!) aus dem Zeitraum.
     /// </summary>
-    private bool MultiYear;
+    private bool _multiYear;
 
     /// <summary>
     /// Pauses are excluded here. The project, detail and day reports, and their totals, all read
@@ -264,7 +264,7 @@ public class Bericht : ComponentBase
             builder.OpenElement(70, "tr");
             builder.OpenElement(71, "td");
             builder.AddAttribute(72, "class", "nowrap");
-            builder.AddContent(73, Fmt.DateShort(DateOnly.FromDateTime(entry.Start), MultiYear));
+            builder.AddContent(73, Fmt.DateShort(DateOnly.FromDateTime(entry.Start), _multiYear));
             builder.CloseElement();
             builder.OpenElement(75, "td");
             builder.AddAttribute(76, "class", "tabular");
@@ -279,7 +279,7 @@ public class Bericht : ComponentBase
             builder.CloseElement();
             builder.OpenElement(86, "td");
             builder.AddAttribute(87, "class", "num tabular");
-            builder.AddContent(88, Fmt.Dec(Min(entry)));
+            builder.AddContent(88, Fmt.Dec(Minutes(entry)));
             builder.CloseElement();
             builder.OpenElement(90, "td");
             builder.AddContent(91, entry.Note);
@@ -293,7 +293,7 @@ public class Bericht : ComponentBase
         builder.AddMarkupContent(95, "<td colspan=\"4\">Summe</td>");
         builder.OpenElement(96, "td");
         builder.AddAttribute(97, "class", "num tabular");
-        builder.AddContent(98, Fmt.Dec(entries.Sum(Min)));
+        builder.AddContent(98, Fmt.Dec(entries.Sum(Minutes)));
         builder.CloseElement();
         builder.AddMarkupContent(99, "<td></td>");
         builder.CloseElement();
@@ -325,7 +325,7 @@ public class Bericht : ComponentBase
                 builder.CloseElement();
                 builder.OpenElement(110, "td");
                 builder.AddAttribute(111, "class", "num tabular");
-                builder.AddContent(112, Fmt.Dec(activity.Sum(Min)));
+                builder.AddContent(112, Fmt.Dec(activity.Sum(Minutes)));
                 builder.CloseElement();
                 builder.CloseElement();
                 first = false;
@@ -339,7 +339,7 @@ public class Bericht : ComponentBase
             builder.CloseElement();
             builder.OpenElement(119, "td");
             builder.AddAttribute(120, "class", "num tabular");
-            builder.AddContent(121, Fmt.Dec(project.Sum(Min)));
+            builder.AddContent(121, Fmt.Dec(project.Sum(Minutes)));
             builder.CloseElement();
             builder.CloseElement();
             builder.CloseElement();
@@ -350,7 +350,7 @@ public class Bericht : ComponentBase
         builder.AddMarkupContent(124, "<td colspan=\"2\">Summe</td>");
         builder.OpenElement(125, "td");
         builder.AddAttribute(126, "class", "num tabular");
-        builder.AddContent(127, Fmt.Dec(Work.Sum(Min)));
+        builder.AddContent(127, Fmt.Dec(Work.Sum(Minutes)));
         builder.CloseElement();
         builder.CloseElement();
         builder.CloseElement();
@@ -389,7 +389,7 @@ public class Bericht : ComponentBase
                 builder.CloseElement();
                 builder.OpenElement(148, "td");
                 builder.AddAttribute(149, "class", "num tabular");
-                builder.AddContent(150, Fmt.Dec(Min(entry)));
+                builder.AddContent(150, Fmt.Dec(Minutes(entry)));
                 builder.CloseElement();
                 builder.OpenElement(152, "td");
                 builder.AddContent(153, entry.Note);
@@ -405,7 +405,7 @@ public class Bericht : ComponentBase
             builder.CloseElement();
             builder.OpenElement(160, "td");
             builder.AddAttribute(161, "class", "num tabular");
-            builder.AddContent(162, Fmt.Dec(project.Sum(Min)));
+            builder.AddContent(162, Fmt.Dec(project.Sum(Minutes)));
             builder.CloseElement();
             builder.AddMarkupContent(163, "<td></td>");
             builder.CloseElement();
@@ -417,7 +417,7 @@ public class Bericht : ComponentBase
         builder.AddMarkupContent(166, "<td colspan=\"4\">Summe</td>");
         builder.OpenElement(167, "td");
         builder.AddAttribute(168, "class", "num tabular");
-        builder.AddContent(169, Fmt.Dec(Work.Sum(Min)));
+        builder.AddContent(169, Fmt.Dec(Work.Sum(Minutes)));
         builder.CloseElement();
         builder.AddMarkupContent(170, "<td></td>");
         builder.CloseElement();
@@ -430,7 +430,7 @@ public class Bericht : ComponentBase
         builder.OpenElement(171, "table");
         builder.AddAttribute(172, "class", "table report-table");
         builder.AddMarkupContent(173, "<thead><tr><th>Datum</th><th>Projekt</th><th>Tätigkeit</th><th class=\"num\">Zeitraum [h]</th></tr></thead>");
-        // Entries are grouped by the date of their start, and Min clips only to the period, not to
+        // Entries are grouped by the date of their start, and Minutes clips only to the period, not to
         // the day. So an entry from 23:00 to 01:00 inside the period counts 2 h under its start
         // day.
         foreach (var day in Work.GroupBy(e => DateOnly.FromDateTime(e.Start)).OrderBy(d => d.Key))
@@ -449,7 +449,7 @@ public class Bericht : ComponentBase
                 builder.OpenElement(177, "td");
                 builder.AddAttribute(178, "class", "nowrap");
                 // The date appears only on the day's first row. The subtotal row repeats it.
-                builder.AddContent(179, first ? Fmt.DateShort(day.Key, MultiYear) : "");
+                builder.AddContent(179, first ? Fmt.DateShort(day.Key, _multiYear) : "");
                 builder.CloseElement();
                 builder.OpenElement(180, "td");
                 builder.AddContent(181, row.Key.Project);
@@ -459,7 +459,7 @@ public class Bericht : ComponentBase
                 builder.CloseElement();
                 builder.OpenElement(184, "td");
                 builder.AddAttribute(185, "class", "num tabular");
-                builder.AddContent(186, Fmt.Dec(row.Sum(Min)));
+                builder.AddContent(186, Fmt.Dec(row.Sum(Minutes)));
                 builder.CloseElement();
                 builder.CloseElement();
                 first = false;
@@ -469,11 +469,11 @@ public class Bericht : ComponentBase
             builder.OpenElement(189, "td");
             builder.AddAttribute(190, "colspan", "3");
             builder.AddContent(191, "Summe ");
-            builder.AddContent(192, Fmt.DateShort(day.Key, MultiYear));
+            builder.AddContent(192, Fmt.DateShort(day.Key, _multiYear));
             builder.CloseElement();
             builder.OpenElement(193, "td");
             builder.AddAttribute(194, "class", "num tabular");
-            builder.AddContent(195, Fmt.Dec(day.Sum(Min)));
+            builder.AddContent(195, Fmt.Dec(day.Sum(Minutes)));
             builder.CloseElement();
             builder.CloseElement();
             builder.CloseElement();
@@ -484,7 +484,7 @@ public class Bericht : ComponentBase
         builder.AddMarkupContent(198, "<td colspan=\"3\">Summe</td>");
         builder.OpenElement(199, "td");
         builder.AddAttribute(200, "class", "num tabular");
-        builder.AddContent(201, Fmt.Dec(Work.Sum(Min)));
+        builder.AddContent(201, Fmt.Dec(Work.Sum(Minutes)));
         builder.CloseElement();
         builder.CloseElement();
         builder.CloseElement();
@@ -502,7 +502,7 @@ public class Bericht : ComponentBase
             builder.OpenElement(206, "tr");
             builder.OpenElement(207, "td");
             builder.AddAttribute(208, "class", "nowrap");
-            builder.AddContent(209, Fmt.DateShort(day.Date, MultiYear));
+            builder.AddContent(209, Fmt.DateShort(day.Date, _multiYear));
             builder.CloseElement();
             builder.OpenElement(211, "td");
             builder.AddAttribute(212, "class", "tabular");
@@ -598,8 +598,7 @@ public class Bericht : ComponentBase
     {
         // Erst der Bereich vor der Unterseite: unbekannte Schlüssel
         // ("statistik", Adresse der Matrix-Seite 1) schaden hier nicht…
-        var (f, t) = PeriodPicker.RangeFor(_mode, Fmt.Today);
-        _from = f; _to = t;
+        (_from, _to) = PeriodPicker.RangeFor(_mode, Fmt.Today);
         // Only known keys are taken, which keeps _kind a key of Kinds. Title depends on this,
         // since First throws when no key matches.
         if (Art is not null && Kinds.Any(k => k.Key == Art)) _kind = Art;
@@ -629,7 +628,7 @@ public class Bericht : ComponentBase
 
     private async Task LoadAsync()
     {
-        // Read first, because MultiYear and Min both use _now as the end of entries still running.
+        // Read first, because _multiYear and Minutes both use _now as the end of entries still running.
         _now = await Tracking.RoundedNowAsync();
         if (_kind == "lebenslauf" && _wholeLife)
             _list = await Entries.GetRangeAsync(DateTime.MinValue, DateTime.MaxValue);
@@ -643,7 +642,7 @@ public class Bericht : ComponentBase
         // decide, and an open entry ends at _now. No entries means false. Otherwise only the
         // period bounds count, so a period from December to January is multi-year even if every
         // entry falls in one year.
-        MultiYear = _kind == "lebenslauf" && _wholeLife
+        _multiYear = _kind == "lebenslauf" && _wholeLife
             ? _list.Count > 0 && _list.Min(e => e.Start).Year != _list.Max(e => e.End ?? _now).Year
             : _from.Year != _to.Year;
         // Day balances are fetched only for the working-time report. SetKind reloads, so switching
@@ -665,7 +664,7 @@ public class Bericht : ComponentBase
     /// auf den Abrechnungsmonat gekappt: der Monat ist die Arbeitszeit-
     /// Brille, der Lebenslauf erzählt abrechnungsunabhängig (Sweet Spot).
     /// </summary>
-    private double Min(TimeEntry e)
+    private double Minutes(TimeEntry e)
         => (_kind == "lebenslauf" && _wholeLife)
             ? e.Duration(_now).TotalMinutes
             : e.MinutesWithin(_from.ToDateTime(TimeOnly.MinValue), _to.AddDays(1).ToDateTime(TimeOnly.MinValue), _now);

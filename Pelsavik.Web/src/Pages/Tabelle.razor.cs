@@ -30,7 +30,7 @@ public partial class Tabelle : ComponentBase, IDisposable
   /// <summary>Die angeklickte Zelle (für die Buchungs-Liste darunter).</summary>
   private (MatrixRow Row, int Col)? _selected;
 
-  private Matrix _m = new([], [], [], 0);
+  private Matrix _matrix = new([], [], [], 0);
 
   /// <summary>Die größte Zelle — die Farbtiefe wird daran relativ skaliert.</summary>
   private double _max = 1;
@@ -65,7 +65,7 @@ public partial class Tabelle : ComponentBase, IDisposable
 
   private static string RowTip(MatrixRow r) => r.Sub is null ? r.Label : $"{r.Label} · {r.Sub}";
 
-  private string RowTitle => Enumerable.First(RowKinds, r => r.Key == _rows).Label;
+  private string RowTitle => RowKinds.First(r => r.Key == _rows).Label;
 
   protected override async Task OnInitializedAsync()
   {
@@ -113,19 +113,19 @@ public partial class Tabelle : ComponentBase, IDisposable
 
     // _now gives the duration of running entries in the booking list.
     _now = await Tracking.RoundedNowAsync();
-    _m = await Matrices.GetAsync(_from, _to, _rows, _unit, _pauses, _credited);
+    _matrix = await Matrices.GetAsync(_from, _to, _rows, _unit, _pauses, _credited);
     // Max over nullable minutes yields null when there are no rows or only empty cells, so _max
     // falls back to 1; the floor of 1 also keeps CellStyle from dividing by zero.
-    _max = Math.Max(1, _m.Rows.SelectMany(r => r.Cells).Max(c => c?.Minutes) ?? 1);
+    _max = Math.Max(1, _matrix.Rows.SelectMany(r => r.Cells).Max(c => c?.Minutes) ?? 1);
 
     // Die Auswahl wird auf die neue Matrix übertragen; fehlt die Zelle dort,
     // entfällt sie.
     if (_selected is { } s)
     {
-      var r = _m.Rows.FirstOrDefault(r => r.Key == s.Row.Key);
+      var r = _matrix.Rows.FirstOrDefault(r => r.Key == s.Row.Key);
       // Rows are rebuilt on every load, so the selection is found again by Key. It is dropped if
       // the column index no longer exists or the cell is now empty.
-      _selected = r is not null && s.Col < _m.Columns.Count && r.Cells[s.Col] is not null
+      _selected = r is not null && s.Col < _matrix.Columns.Count && r.Cells[s.Col] is not null
         ? (r, s.Col)
         : null;
     }
@@ -196,13 +196,13 @@ public partial class Tabelle : ComponentBase, IDisposable
       if (!_transpose)
       {
         sb.Append(Csv(RowTitle)).Append(";Zusatz");
-        foreach (var col in _m.Columns)
+        foreach (var col in _matrix.Columns)
         {
           sb.Append(';').Append(col.From == col.To ? col.From.ToString("dd.MM.yyyy") : col.Label + " " + col.SubLabel);
         }
         sb.AppendLine(";Summe");
 
-        foreach (var r in _m.Rows)
+        foreach (var r in _matrix.Rows)
         {
           sb.Append(Csv(r.Label)).Append(';').Append(Csv(r.Sub));
           foreach (var cell in r.Cells)
@@ -212,34 +212,34 @@ public partial class Tabelle : ComponentBase, IDisposable
 
         // The extra semicolon fills the Zusatz column.
         sb.Append("Summe;");
-        foreach (var t in _m.ColumnTotals)
+        foreach (var t in _matrix.ColumnTotals)
           sb.Append(';').Append(t > 0 ? Fmt.Value(t, _format) : "");
-        sb.Append(';').AppendLine(Fmt.Value(_m.Total, _format));
+        sb.Append(';').AppendLine(Fmt.Value(_matrix.Total, _format));
       }
       else
       {
         // Gedreht: Tage als Zeilen, die Zeilen der Matrix als Spalten.
         sb.Append("Zeitraum");
-        foreach (var r in _m.Rows)
+        foreach (var r in _matrix.Rows)
           sb.Append(';').Append(Csv(r.Sub is null ? r.Label : r.Label + " / " + r.Sub));
         sb.AppendLine(";Summe");
 
-        for (var i = 0; i < _m.Columns.Count; i++)
+        for (var i = 0; i < _matrix.Columns.Count; i++)
         {
-          var col = _m.Columns[i];
+          var col = _matrix.Columns[i];
           sb.Append(col.From == col.To ? col.From.ToString("dd.MM.yyyy") : col.Label + " " + col.SubLabel);
-          foreach (var r in _m.Rows)
+          foreach (var r in _matrix.Rows)
           {
             var cell = r.Cells[i];
             sb.Append(';').Append(cell is null ? "" : Fmt.Value(cell.Minutes, _format));
           }
-          sb.Append(';').AppendLine(_m.ColumnTotals[i] > 0 ? Fmt.Value(_m.ColumnTotals[i], _format) : "");
+          sb.Append(';').AppendLine(_matrix.ColumnTotals[i] > 0 ? Fmt.Value(_matrix.ColumnTotals[i], _format) : "");
         }
 
         sb.Append("Summe");
-        foreach (var r in _m.Rows)
+        foreach (var r in _matrix.Rows)
           sb.Append(';').Append(Fmt.Value(r.Total, _format));
-        sb.Append(';').AppendLine(Fmt.Value(_m.Total, _format));
+        sb.Append(';').AppendLine(Fmt.Value(_matrix.Total, _format));
       }
 
       // The BOM marks the text as UTF-8, and EscapeDataString lets the whole CSV travel inside the

@@ -476,8 +476,7 @@ public class Zeitkonto : ComponentBase, IDisposable
 
     protected override async Task OnInitializedAsync()
     {
-        var (from, to) = PeriodPicker.RangeFor(_mode, Fmt.Today);
-        (_from, _to) = (from, to);
+        (_from, _to) = PeriodPicker.RangeFor(_mode, Fmt.Today);
         // The page subscribes before the first load, so a change raised while that load is running
         // still triggers a reload.
         Notifier.Changed += OnChanged;
